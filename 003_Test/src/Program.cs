@@ -20,7 +20,7 @@ namespace Test
             FriendlyQuery fq = new FriendlyQuery(web, "select * from test where 标题 contains '4'");
             // RecursiveAll makes GetItems return matching items from every folder, not just the
             // root.
-            fq.Scope = FriendlyQuery.QueryScope.RecursiveAll;
+            fq.Scope = FriendlyQuery.QueryScope.AllItemsAndFolders;
 
             XmlDocument doc = new XmlDocument();
             // QueryXml and ViewFields are fragments without a single root, so each is wrapped in
