@@ -55,7 +55,10 @@ namespace Microsoft.SharePoint
             XElement caml = XElement.Parse("<Query>" + query.Query + "</Query>");
             XElement where = caml.Element("Where");
             if (where != null)
-                rows = rows.Where(e => Match(where.Elements().First(), e));
+            {
+                XElement condition = where.Elements().First();
+                rows = rows.Where(e => Match(condition, e));
+            }
             // Group fields sort ahead of the order fields.
             IOrderedEnumerable<XElement> sorted = rows.OrderBy(e => 0);
             foreach (XElement key in caml.Elements("GroupBy").Concat(caml.Elements("OrderBy")).Elements("FieldRef"))

@@ -11,6 +11,7 @@ namespace ZenvoRix.Tools.Tests
         [Fact]
         public void ProgramPrintsTheQueryAndTheMatchingTitles()
         {
+            // Opening the sample site first points SPSITE_DATA at the sample data for Main.
             Assert.NotNull(SampleSite.Web);
             StringWriter output = new StringWriter();
             TextWriter console = Console.Out;
