@@ -896,7 +896,7 @@ namespace ZenvoRix.Tools
                 t.Type = QueryTokenType.Number;
                 try
                 {
-                    double.Parse(t.Content);
+                    double.Parse(t.Content, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -911,7 +911,7 @@ namespace ZenvoRix.Tools
                 t.Content = _queryString.Substring(pos, next - pos);
                 // Keywords ignore case. Any other bare word becomes a field name, so a misspelt
                 // keyword is read as a field.
-                switch (t.Content.ToUpper())
+                switch (t.Content.ToUpperInvariant())
                 {
                     case "SELECT":
                         t.Type = QueryTokenType.Select;

@@ -864,8 +864,8 @@ namespace ZenvoRix.Tools
 					queryToken.Type = QueryTokenType.Number;
 					try
 					{
-						// Parsing uses the current culture.
-						double.Parse(queryToken.Content);
+						// Parsing uses the invariant culture.
+						double.Parse(queryToken.Content, System.Globalization.CultureInfo.InvariantCulture);
 					}
 					catch
 					{
@@ -886,7 +886,7 @@ namespace ZenvoRix.Tools
 					string key;
 					// Keywords are case-insensitive. Any other bare word is treated as a field
 					// name.
-					switch (key = queryToken.Content.ToUpper())
+					switch (key = queryToken.Content.ToUpperInvariant())
 					{
 					case "SELECT":
 						queryToken.Type = QueryTokenType.Select;

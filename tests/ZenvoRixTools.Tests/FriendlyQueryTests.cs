@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -65,6 +66,23 @@ namespace ZenvoRix.Tools.Tests
         {
             string caml = Regex.Replace(shape, "\\d", m => Amount(m.Value));
             Assert.Equal("<Where>" + caml + "</Where>", Query("SeLeCt * From test WHERE " + condition).QueryXml);
+        }
+
+        [Fact]
+        public void NumbersAndKeywordsReadTheSameInEveryCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+                Assert.Equal("<Where>" + Amount("2.5") + "</Where>", Query("select * from test where Amount = 2.5").QueryXml);
+                CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+                Assert.StartsWith("<Where><Contains>", Query("select * from test where 标题 contains 'i'").QueryXml);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
