@@ -710,12 +710,11 @@ namespace ZenvoRix.Tools
             if (expr.Type == QueryTokenType.Null)
                 return expr.Content;
             StringBuilder sb = new StringBuilder();
-            // ME always produces an Eq against the current user's ID, whatever operator was
-            // written. This includes Contains and BeginsWith.
+            // ME compares the field, with the operator written, against the current user's ID.
             if (expr.RightToken != null && expr.RightToken.Type == QueryTokenType.Me)
             {
-                sb.Append("<Eq><FieldRef Name='" + (expr.LeftToken as FieldToken).InertalName + "'/>");
-                sb.Append("<Value Type='Integer'><UserID Type='Integer' /></Value></Eq>");
+                sb.Append("<" + expr.OptType.ToString() + "><FieldRef Name='" + (expr.LeftToken as FieldToken).InertalName + "'/>");
+                sb.Append("<Value Type='Integer'><UserID Type='Integer' /></Value></" + expr.OptType.ToString() + ">");
                 return sb.ToString();
             }
             // Operator enum names such as Eq, Neq, Leq, Contains and IsNull are the same as the

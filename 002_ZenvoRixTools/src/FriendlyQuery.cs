@@ -664,12 +664,12 @@ namespace ZenvoRix.Tools
 				return expr.Content;
 			}
 			StringBuilder stringBuilder = new StringBuilder();
-			// With ME on the right, the condition is always written as an Eq against the current
-			// user's integer id, whatever operator was given.
+			// With ME on the right, the field is compared, with the operator given, against the
+			// current user's integer id.
 			if (expr.RightToken != null && expr.RightToken.Type == QueryTokenType.Me)
 			{
-				stringBuilder.Append("<Eq><FieldRef Name='" + (expr.LeftToken as FieldToken).InertalName + "'/>");
-				stringBuilder.Append("<Value Type='Integer'><UserID Type='Integer' /></Value></Eq>");
+				stringBuilder.Append("<" + expr.OptType.ToString() + "><FieldRef Name='" + (expr.LeftToken as FieldToken).InertalName + "'/>");
+				stringBuilder.Append("<Value Type='Integer'><UserID Type='Integer' /></Value></" + expr.OptType.ToString() + ">");
 			}
 			else
 			{

@@ -51,7 +51,7 @@ namespace ZenvoRix.Tools.Tests
         [InlineData("[Due Date] < now", "<Lt><FieldRef Name='DueDate'/><Value Type='DateTime'><Now/></Value></Lt>")]
         [InlineData("[Due Date] >= Today", "<Geq><FieldRef Name='DueDate'/><Value Type='DateTime'><Today/></Value></Geq>")]
         [InlineData("Owner = me", "<Eq><FieldRef Name='Owner'/><Value Type='Integer'><UserID Type='Integer' /></Value></Eq>")]
-        [InlineData("Owner contains ME", "<Eq><FieldRef Name='Owner'/><Value Type='Integer'><UserID Type='Integer' /></Value></Eq>")]
+        [InlineData("Owner <> ME", "<Neq><FieldRef Name='Owner'/><Value Type='Integer'><UserID Type='Integer' /></Value></Neq>")]
         public void ConditionsBecomeCaml(string condition, string caml)
         {
             Assert.Equal("<Where>" + caml + "</Where>", Query("select * from test where " + condition).QueryXml);
